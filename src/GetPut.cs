@@ -638,6 +638,11 @@ namespace GisIniFile
 			string s = m_SectionName + "*" + m_EntryName;
 			try
 			{
+				//Load the file first, so that Commit writes the other entries back
+				if ((! m_DataLoaded))
+				{
+					ReadPPSfile();
+				}
 				if ((m_Values.ContainsKey(s)))
 				{
 					m_Values.Remove(s);

@@ -130,6 +130,20 @@ public class GetPutTests : IDisposable
 	}
 
 	[Fact]
+	public void DeleteEntryKeepsTheRestOfTheFile()
+	{
+		GetPut ini = Open("[Db]\nHost=db1\nPort=5432\n[Web]\nPort=80\n");
+		ini.SectionName = "Db";
+		ini.EntryName = "Port";
+		Assert.True(Answer(ini.DeleteEntry));
+		ini.DefaultValue = "none";
+		Assert.Equal("none", Get(ini, "Db", "Port"));
+		Assert.True(Answer(ini.Commit));
+		Assert.Equal(new[] { "[Db]", "Host=db1", "[Web]", "Port=80" }, Lines());
+		Assert.Empty(boxes);
+	}
+
+	[Fact]
 	public void ErrorsAreReportedInMessageBoxes()
 	{
 		GetPut ini = Open("[Db]\nHost=a\nHost=b\n");
