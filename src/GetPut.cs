@@ -604,21 +604,22 @@ namespace GisIniFile
 			//Removes a Section
 			try
 			{
-				if ((m_Sections == null))
+				//Load the file first, so that Commit writes the other sections back
+				if ((! m_DataLoaded))
 				{
-					// ReadPPSfile fills only m_Values, not m_Sections. Removing a section here
-					// therefore drops only a cached table. The entries in m_Values are still
-					// written on Commit.
-					ReadPPSfile();
-				}
-				else if ((! m_Sections.Contains(m_SectionName)))
-				{
-					//Check that this Section have been parsed, otherwise read it from file
 					ReadPPSfile();
 				}
 				if ((m_Sections.Contains(m_SectionName)))
 				{
 					m_Sections.Remove(m_SectionName);
+				}
+				//Remove the entries of this Section, so that Commit does not write them
+				for (int i = m_Values.Count - 1; i >= 0; i--)
+				{
+					if ((m_Values.GetKey(i).ToString().StartsWith(m_SectionName + "*")))
+					{
+						m_Values.RemoveAt(i);
+					}
 				}
 				m_LastOpIsOk = true;
 				return true;

@@ -144,6 +144,24 @@ public class GetPutTests : IDisposable
 	}
 
 	[Fact]
+	public void DeleteSectionRemovesItsEntriesFromTheFile()
+	{
+		GetPut ini = Open("[Db]\nHost=db1\n[Old]\nA=1\nB=2\n[Web]\nPort=80\n");
+		ini.SectionName = "Old";
+		Assert.True(Answer(ini.DeleteSection));
+		Assert.True(Answer(ini.Commit));
+		Assert.Equal(new[] { "[Db]", "Host=db1", "[Web]", "Port=80" }, Lines());
+
+		ini = Open("[Db]\nHost=db1\n[Old]\nA=1\n");
+		Assert.Equal("db1", Get(ini, "Db", "Host"));
+		ini.SectionName = "Old";
+		Assert.True(Answer(ini.DeleteSection));
+		Assert.True(Answer(ini.Commit));
+		Assert.Equal(new[] { "[Db]", "Host=db1" }, Lines());
+		Assert.Empty(boxes);
+	}
+
+	[Fact]
 	public void ErrorsAreReportedInMessageBoxes()
 	{
 		GetPut ini = Open("[Db]\nHost=a\nHost=b\n");
