@@ -110,6 +110,14 @@ namespace GisIniFile
 			}
 		}
 
+		public eErrorMode ErrorMode
+		{
+			set
+			{
+				m_ErrorMode = value;
+			}
+		}
+
 		public string SetValue
 		{
 			set

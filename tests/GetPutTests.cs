@@ -162,6 +162,26 @@ public class GetPutTests : IDisposable
 	}
 
 	[Fact]
+	public void CheckAllReportsMissingFile()
+	{
+		GetPut ini = new GetPut();
+		ini.FileName = Path.Combine(dir, "missing.ini");
+		ini.SectionName = "Db";
+		ini.PairSplitter = ',';
+		ini.DefaultValue = "none";
+		Assert.Null(Answer(() => ini.GetSection));
+		Assert.Equal("none", Get(ini, "Db", "Host"));
+		Assert.Empty(boxes);
+
+		ini.ErrorMode = GetPut.eErrorMode.CheckAll;
+		Assert.Null(Answer(() => ini.GetSection));
+		Assert.False(ini.IsLastOpOk);
+		Assert.Contains("GisIniFile - ReadPPSfile_OneSection", boxes);
+		Assert.Equal("none", Get(ini, "Db", "Host"));
+		Assert.Contains("GisIniFile - ReadPPSfile", boxes);
+	}
+
+	[Fact]
 	public void ErrorsAreReportedInMessageBoxes()
 	{
 		GetPut ini = Open("[Db]\nHost=a\nHost=b\n");
