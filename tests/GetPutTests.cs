@@ -24,17 +24,12 @@ public class GetPutTests : IDisposable
 		Directory.Delete(dir, true);
 	}
 
-	string Write(string text)
+	GetPut Open(string text)
 	{
 		path = Path.Combine(dir, Path.GetRandomFileName());
 		File.WriteAllText(path, text);
-		return path;
-	}
-
-	GetPut Open(string text)
-	{
 		GetPut ini = new GetPut();
-		ini.FileName = Write(text);
+		ini.FileName = path;
 		return ini;
 	}
 
@@ -189,8 +184,7 @@ public class GetPutTests : IDisposable
 		Assert.Equal(new[] { "GisIniFile - ReadPPSfile", "GisIniFile - ReadPPSfile" }, boxes);
 
 		boxes.Clear();
-		ini = new GetPut();
-		ini.FileName = Write("[Colors]\nc1=red\n");
+		ini = Open("[Colors]\nc1=red\n");
 		ini.SectionName = "Colors";
 		ini.PairSplitter = ',';
 		Assert.Null(Answer(() => ini.GetSection));
