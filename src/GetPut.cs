@@ -477,11 +477,16 @@ namespace GisIniFile
 							//blank
 							continue;
 						}
+						else if ((scrFirst == "#") || (scrFirst == ";") || (line.IndexOf("=") < 0))
+						{
+							//comment, or a line without a value
+							continue;
+						}
 						if ((vcurrsection != null))
 						{
 							// Takes the text after the first '=' and splits it on PairSplitter.
-							// For "x=a,b" with ',' the table gets key "a" and value "b". If '=' or
-							// the splitter is missing, the index lookup throws and the whole
+							// For "x=a,b" with ',' the table gets key "a" and value "b". If the
+							// splitter is missing, the index lookup throws and the whole
 							// section read fails.
 							vItems = line.Split(System.Convert.ToChar("=")).GetValue(1).ToString().Split(m_PairSplitter);
 							tmpHash.Add(vItems[0], vItems[1]);

@@ -114,7 +114,7 @@ public class GetPutTests : IDisposable
 	[Fact]
 	public void GetSectionSplitsPairs()
 	{
-		GetPut ini = Open("[Other]\nc1=blue,#0000FF\n[Colors]\nc1=red,#FF0000\nc2=lime,#00FF00\n");
+		GetPut ini = Open("[Other]\nc1=blue,#0000FF\n[Colors]\n# colors\nc1=red,#FF0000\nplain\nc2=lime,#00FF00\n");
 		ini.SectionName = "Colors";
 		ini.PairSplitter = ',';
 		Hashtable colors = Answer(() => ini.GetSection);
