@@ -413,6 +413,11 @@ namespace GisIniFile
 			}
 			catch (Exception e)
 			{
+				//Close the file, so that it is not held open after a failed read
+				if ((sr != null))
+				{
+					sr.Close();
+				}
 				Interaction.MsgBox (e.Message, MsgBoxStyle.Critical, "GisIniFile - ReadPPSfile");
 				Interaction.MsgBox (("File: " + m_FileName + "\r\nLine: " + line + "\r\nSection: " + vsection + "\r\nKey: " + vkey), MsgBoxStyle.Critical, "GisIniFile - ReadPPSfile");
 				m_LastOpIsOk = false;
@@ -507,6 +512,11 @@ namespace GisIniFile
 			}
 			catch (Exception e)
 			{
+				//Close the file, so that it is not held open after a failed read
+				if ((sr != null))
+				{
+					sr.Close();
+				}
 				Interaction.MsgBox (e.Message, MsgBoxStyle.Critical, "GisIniFile - ReadPPSfile_OneSection");
 				Interaction.MsgBox (("File: " + m_FileName + "\r\nLine: " + line + "\r\nSection: " + vcurrsection + "\r\n"), MsgBoxStyle.Critical, "GisIniFile - ReadPPSfile_OneSection");
 				m_LastOpIsOk = false;

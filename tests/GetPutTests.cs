@@ -190,6 +190,9 @@ public class GetPutTests : IDisposable
 		Assert.Null(Answer(() => ini.GetSection));
 		Assert.False(ini.IsLastOpOk);
 		Assert.Contains("GisIniFile - ReadPPSfile_OneSection", boxes);
+		Assert.True(Put(ini, "Colors", "c2", "lime"));
+		Assert.True(Answer(ini.Commit));
+		Assert.Equal(new[] { "[Colors]", "c1=red", "c2=lime" }, Lines());
 
 		boxes.Clear();
 		Assert.False(Answer(new GetPut().Commit));
