@@ -256,7 +256,11 @@ namespace GisIniFile
 				if ((! m_DataLoaded))
 				{
 					ReadPPSfile();
-					return GetOneValue();
+					//A failed read is reported, even though the lookup itself went well
+					bool vreadok = m_LastOpIsOk;
+					string vret = GetOneValue();
+					m_LastOpIsOk = (m_LastOpIsOk && vreadok);
+					return vret;
 				}
 				else
 				{
@@ -288,7 +292,10 @@ namespace GisIniFile
 				if ((! m_DataLoaded))
 				{
 					ReadPPSfile();
-					return SetOneValue(m_SetValue);
+					//A failed read is reported; Commit will not write over that file
+					bool vreadok = m_LastOpIsOk;
+					m_LastOpIsOk = (SetOneValue(m_SetValue) && vreadok);
+					return m_LastOpIsOk;
 				}
 				else
 				{
@@ -331,6 +338,7 @@ namespace GisIniFile
 					else
 					{
 						m_DataLoaded = false;
+						m_LastOpIsOk = true;
 						return;
 					}
 				}
@@ -397,7 +405,7 @@ namespace GisIniFile
 									vitem[1] = line.Substring((ipos + 1));
 									// SortedList.Add throws on a duplicate key. A second "Host="
 									// line in the same section lands in the catch, which stops the
-									// read and leaves m_DataLoaded false.
+									// read and leaves m_DataLoaded false, so Commit keeps the file.
 									m_Values.Add(vkey, vitem[1]);
 								}
 							}
@@ -628,9 +636,11 @@ namespace GisIniFile
 			try
 			{
 				//Load the file first, so that Commit writes the other sections back
+				bool vreadok = true;
 				if ((! m_DataLoaded))
 				{
 					ReadPPSfile();
+					vreadok = m_LastOpIsOk;
 				}
 				if ((m_Sections.Contains(m_SectionName)))
 				{
@@ -644,8 +654,8 @@ namespace GisIniFile
 						m_Values.RemoveAt(i);
 					}
 				}
-				m_LastOpIsOk = true;
-				return true;
+				m_LastOpIsOk = vreadok;
+				return vreadok;
 			}
 			catch (Exception e)
 			{
@@ -663,16 +673,18 @@ namespace GisIniFile
 			try
 			{
 				//Load the file first, so that Commit writes the other entries back
+				bool vreadok = true;
 				if ((! m_DataLoaded))
 				{
 					ReadPPSfile();
+					vreadok = m_LastOpIsOk;
 				}
 				if ((m_Values.ContainsKey(s)))
 				{
 					m_Values.Remove(s);
 				}
-				m_LastOpIsOk = true;
-				return true;
+				m_LastOpIsOk = vreadok;
+				return vreadok;
 			}
 			catch (Exception e)
 			{
@@ -693,6 +705,11 @@ namespace GisIniFile
 			
 			try
 			{
+				//A file that is there but was not read whole is not written over
+				if ((! m_DataLoaded && File.Exists(m_FileName)))
+				{
+					return false;
+				}
 				System.Collections.IDictionaryEnumerator ide = m_Values.GetEnumerator();
 				// The file is rewritten from m_Values alone. Comments, ";" lines and blank lines
 				// from the original are not kept. Because SortedList enumerates in key order, the

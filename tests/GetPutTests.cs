@@ -173,6 +173,7 @@ public class GetPutTests : IDisposable
 		Assert.False(ini.IsLastOpOk);
 		Assert.Contains("GisIniFile - ReadPPSfile_OneSection", boxes);
 		Assert.Equal("none", Get(ini, "Db", "Host"));
+		Assert.False(ini.IsLastOpOk);
 		Assert.Contains("GisIniFile - ReadPPSfile", boxes);
 	}
 
@@ -197,5 +198,20 @@ public class GetPutTests : IDisposable
 		boxes.Clear();
 		Assert.False(Answer(new GetPut().Commit));
 		Assert.Contains("GisIniFile - WritePPSfile", boxes);
+	}
+
+	[Fact]
+	public void FileThatFailsToReadIsKept()
+	{
+		string text = "[Db]\nHost=a\nHost=b\n[Web]\nPort=80\n";
+		GetPut ini = Open(text);
+		Assert.False(Put(ini, "Web", "Port", "81"));
+		ini.SectionName = "Web";
+		Assert.False(Answer(ini.DeleteEntry));
+		Assert.False(Answer(ini.DeleteSection));
+		Assert.False(Answer(ini.Commit));
+		Assert.Equal(text, File.ReadAllText(path));
+		//the file is not held open, so it can be mended
+		File.WriteAllText(path, "[Db]\nHost=a\n");
 	}
 }
