@@ -62,9 +62,9 @@ namespace GisIniFile
 			{
 				// Setting a different name clears both caches, so the next read reloads from disk.
 				// Setting the same name keeps unsaved changes.
-				string oldval = (value).Trim();
+				string vfilename = (value).Trim();
 
-				if ( (oldval != m_FileName) )
+				if ( (vfilename != m_FileName) )
 				{
 					//this is a new file
 					m_DataLoaded = false;
@@ -74,7 +74,7 @@ namespace GisIniFile
 					m_Sections = new System.Collections.SortedList(512);
 				}
 
-				m_FileName = oldval;
+				m_FileName = vfilename;
 			}
 		}
 
@@ -354,8 +354,8 @@ namespace GisIniFile
 					}
 					if ((line.Length > 0))
 					{
-						string scrFirst = line.Substring(0, 1);
-						if (scrFirst == "#")
+						string vfirst = line.Substring(0, 1);
+						if (vfirst == "#")
 						{
 							//comment
 							if (line.Length > 1 && line.Substring(1, 1) == "[")
@@ -366,17 +366,17 @@ namespace GisIniFile
 							}
 							continue;
 						}
-						else if (scrFirst == "[")
+						else if (vfirst == "[")
 						{
 							vsection = line.Substring(1).Replace("]","");
 							continue;
 						}
-						else if (scrFirst == " ")
+						else if (vfirst == " ")
 						{
 							//blank
 							continue;
 						}
-						else if (scrFirst == ";")
+						else if (vfirst == ";")
 						{
 							//alt comment
 							continue;
@@ -467,8 +467,8 @@ namespace GisIniFile
 					}
 					if ((line.Length > 0))
 					{
-						string scrFirst = line.Substring(0,1);
-						if (scrFirst == "[")
+						string vfirst = line.Substring(0,1);
+						if (vfirst == "[")
 						{
 							vcurrsection = line.Substring(1).Replace("]","");
 							// Section names are compared exactly. The name in the file is
@@ -485,12 +485,12 @@ namespace GisIniFile
 							}
 							continue;
 						}
-						else if (scrFirst == " ")
+						else if (vfirst == " ")
 						{
 							//blank
 							continue;
 						}
-						else if ((scrFirst == "#") || (scrFirst == ";") || (line.IndexOf("=") < 0))
+						else if ((vfirst == "#") || (vfirst == ";") || (line.IndexOf("=") < 0))
 						{
 							//comment, or a line without a value
 							continue;
@@ -536,23 +536,23 @@ namespace GisIniFile
 		{
 			//Searches for and get the value of an entry and strip comments off end
 			string s = m_SectionName + "*" + m_EntryName;
-			string ex = "";
+			string vvalue = "";
 			try
 			{
 				m_LastOpIsOk = true;
 				//if I dont find the value, return the default value
 				if (m_Values.ContainsKey(s))
 				{
-					ex = System.Convert.ToString(m_Values[s]);
+					vvalue = System.Convert.ToString(m_Values[s]);
 					// An entry with an empty or null value falls back to DefaultValue, the same as
 					// a missing entry.
-					if (ex.Length == 0)
+					if (vvalue.Length == 0)
 					{
 						// TrimEnd with an empty array removes trailing whitespace. Trailing
 						// comments are not stripped.
 						return m_DefaultValue.TrimEnd(new char[]{}); ;
 					}
-					return ex.TrimEnd(new char[]{});
+					return vvalue.TrimEnd(new char[]{});
 				}
 				else
 				{
@@ -563,7 +563,7 @@ namespace GisIniFile
 			{
 				//unexpected errors
 				Interaction.MsgBox (e.Message, MsgBoxStyle.Critical, "GisIniFile - GetOneValue");
-				Interaction.MsgBox (("File: " + m_FileName + "\r\nKey: " + s + "\r\nVal: " + ex + "\r\nSection: " + m_SectionName + "\r\n"), MsgBoxStyle.Critical, "GisIniFile - GetOneValue");
+				Interaction.MsgBox (("File: " + m_FileName + "\r\nKey: " + s + "\r\nVal: " + vvalue + "\r\nSection: " + m_SectionName + "\r\n"), MsgBoxStyle.Critical, "GisIniFile - GetOneValue");
 				m_LastOpIsOk = false;
 				return "?val";
 			}
