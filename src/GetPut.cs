@@ -501,7 +501,7 @@ namespace GisIniFile
 							// For "x=a,b" with ',' the table gets key "a" and value "b". If the
 							// splitter is missing, the index lookup throws and the whole
 							// section read fails.
-							vItems = line.Split(System.Convert.ToChar("=")).GetValue(1).ToString().Split(m_PairSplitter);
+							vItems = line.Split('=')[1].Split(m_PairSplitter);
 							tmpHash.Add(vItems[0], vItems[1]);
 						}
 					}
@@ -550,7 +550,7 @@ namespace GisIniFile
 					{
 						// TrimEnd with an empty array removes trailing whitespace. Trailing
 						// comments are not stripped.
-						return m_DefaultValue.TrimEnd(new char[]{}); ;
+						return m_DefaultValue.TrimEnd(new char[]{});
 					}
 					return vvalue.TrimEnd(new char[]{});
 				}
@@ -718,7 +718,7 @@ namespace GisIniFile
 				sw.AutoFlush = true;
 	      
 				while (ide.MoveNext()){
-					vkeys = ide.Key.ToString().Split("*".ToCharArray());
+					vkeys = ide.Key.ToString().Split('*');
 					if (vkeys[0] != vlastsection)
 					{
 						vlastsection = vkeys[0];
